@@ -37,7 +37,7 @@ namespace QuickSupportV3
             foreach (var list in new[] { LocalList, RemoteList })
             {
                 list.SmallImageList = _icons;
-                list.Columns.Add("名稱", 300);
+                list.Columns.Add("名稱", 220);
                 list.Columns.Add("大小", 90, HorizontalAlignment.Right);
                 list.Columns.Add("修改時間", 140);
                 list.AllowDrop = true;
