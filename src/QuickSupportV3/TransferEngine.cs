@@ -1010,11 +1010,15 @@ namespace QuickSupportV3
         {
             job.SpeedBytesPerSec = 0;
             job.EstimatedRemaining = null;
-            // A pause racing with completion or failure keeps the final state.
-            if (job.Status != TransferStatus.Completed && job.Status != TransferStatus.Failed)
+            // A pause racing with completion or failure keeps the final state, and a job resumed
+            // before this transfer unwound stays queued for the worker loop.
+            lock (_lock)
             {
-                job.Status = TransferStatus.Paused;
-                job.StatusText = "已暫停（進度已保留）";
+                if (job.Status != TransferStatus.Completed && job.Status != TransferStatus.Failed && job.Status != TransferStatus.Queued)
+                {
+                    job.Status = TransferStatus.Paused;
+                    job.StatusText = "已暫停（進度已保留）";
+                }
             }
             var h = JobUpdated; if (h != null) h(job);
         }

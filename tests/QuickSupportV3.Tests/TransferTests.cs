@@ -88,6 +88,16 @@ namespace QuickSupportV3.Tests
             engine.ResumeAll();
             WaitAllDone(engine);
             Assert.Equal(File.ReadAllBytes(Path.Combine(local, "up.bin")), File.ReadAllBytes(Path.Combine(Gateway.Root, "up.bin")));
+
+            // Resumed before the paused transfer has unwound, the job runs again.
+            int paused = 0;
+            engine.JobUpdated += j => { if (j.TransferredBytes > 0 && j.Status == TransferStatus.Running && Interlocked.Exchange(ref paused, 1) == 0) { engine.PauseAll(); engine.ResumeAll(); } };
+            Gateway.BytesPerSecond = 4_000_000;
+            engine.EnqueueDownloads(new[] { new RemoteFileItem { RelativePath = "up.bin" } }, "", Dir("again"), out _);
+            WaitAllDone(engine);
+            job = engine.SnapshotJobs().Last();
+            Assert.Equal(1, paused);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(local, "up.bin")), File.ReadAllBytes(job.LocalPath));
         }
 
         [Fact]
