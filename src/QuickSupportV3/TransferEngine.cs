@@ -187,19 +187,19 @@ namespace QuickSupportV3
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.RelativePath)) continue;
                 string rel = PathSafety.NormalizeRelativePath(item.RelativePath);
-                string rel2 = rel;
+                string localRelative = rel;
                 // The prefix is stripped only on a whole segment, case-insensitively: with prefix
                 // "docs", "docs/a/b.txt" becomes "a/b.txt" but "docs2/x" stays. RemotePath keeps
                 // the full path.
                 if (!string.IsNullOrEmpty(prefix) && rel.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase))
                 {
-                    rel2 = rel.Substring(prefix.Length + 1);
+                    localRelative = rel.Substring(prefix.Length + 1);
                 }
 
                 string localPath;
                 try
                 {
-                    localPath = PathSafety.SafeCombineLocal(localTargetFolder, rel2);
+                    localPath = PathSafety.SafeCombineLocal(localTargetFolder, localRelative);
                 }
                 catch (Exception ex)
                 {
@@ -334,7 +334,7 @@ namespace QuickSupportV3
                 try { var cts = j.ItemCts; if (cts != null) cts.Cancel(); } catch { }
                 _jobs.Remove(j);
             }
-            var h = QueueChanged; if (h != null) h();
+            QueueChanged?.Invoke();
         }
 
         public void ClearCompleted()
@@ -548,7 +548,7 @@ namespace QuickSupportV3
                                             {
                                                 lastUiTick = ms;
                                                 UpdateSpeedAndEta(job, speedBaselineBytes, sw.Elapsed.TotalSeconds);
-                                                var h = JobUpdated; if (h != null) h(job);
+                                                JobUpdated?.Invoke(job);
                                             }
                                         }
                                     }, batch.Token);
@@ -740,7 +740,7 @@ namespace QuickSupportV3
                                             {
                                                 lastUiTick = ms;
                                                 UpdateSpeedAndEta(job, speedBaselineBytes, sw.Elapsed.TotalSeconds);
-                                                var h = JobUpdated; if (h != null) h(job);
+                                                JobUpdated?.Invoke(job);
                                             }
                                         }
                                     }, batch.Token);
@@ -863,7 +863,7 @@ namespace QuickSupportV3
                 if (File.Exists(metaPath)) { try { File.Delete(metaPath); } catch { } }
                 return 0;
             }
-            bool meta已綁後端 = false;
+            bool metaMatches = false;
             long partLength = 0;
             try
             {
@@ -880,13 +880,13 @@ namespace QuickSupportV3
                         string mEtag = Encoding.UTF8.GetString(Convert.FromBase64String(lines[2]));
                         // 相符且不超過目前長度時才續傳；路徑、長度或 ETag 任一不符，
                         // 都只保存陳舊檔案並重下，拒絕拼接。
-                        meta已綁後端 = string.Equals(mPath, remotePath, StringComparison.Ordinal) && mLen == head.Length && string.Equals(mEtag, head.ETag, StringComparison.Ordinal) && partLength <= head.Length;
+                        metaMatches = string.Equals(mPath, remotePath, StringComparison.Ordinal) && mLen == head.Length && string.Equals(mEtag, head.ETag, StringComparison.Ordinal) && partLength <= head.Length;
                     }
                 }
             }
-            catch { meta已綁後端 = false; }
+            catch { metaMatches = false; }
 
-            if (meta已綁後端)
+            if (metaMatches)
             {
                 string offsetPath = partPath + ".offset";
                 // 檢查點記錄連續落地的前綴；.part 較長時（中斷留下的後段區段）截回該前綴。
@@ -909,10 +909,10 @@ namespace QuickSupportV3
                 // 其他檔案的檢查點不能套到這個 .part；偏移歸零同時刪除舊標記。
                 if (File.Exists(partPath + ".offset")) File.Delete(partPath + ".offset");
                 // 無法證明屬於同一份遠端檔案 ⇒ 舊內容先改名保存（檔名帶時間戳），再從 0 開始。
-                string stalePath = ".stale-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                string staleSuffix = ".stale-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
                 // The stamped name has one-second resolution. If the move fails, for example
                 // because that name is already taken, .part is deleted instead.
-                try { File.Move(partPath, partPath + stalePath); }
+                try { File.Move(partPath, partPath + staleSuffix); }
                 catch { File.Delete(partPath); } // 改名失敗退回刪除，避免卡死
                 try { if (File.Exists(metaPath)) File.Delete(metaPath); } catch { }
                 return 0;
@@ -1002,8 +1002,8 @@ namespace QuickSupportV3
             job.Status = TransferStatus.Completed;
             job.StatusText = text;
             // JobUpdated fires before JobCompleted, so listeners see the final numbers first.
-            var h1 = JobUpdated; if (h1 != null) h1(job);
-            var h2 = JobCompleted; if (h2 != null) h2(job);
+            JobUpdated?.Invoke(job);
+            JobCompleted?.Invoke(job);
         }
 
         private void MarkPausedIfRequested(TransferJob job)
@@ -1020,7 +1020,7 @@ namespace QuickSupportV3
                     job.StatusText = "已暫停（進度已保留）";
                 }
             }
-            var h = JobUpdated; if (h != null) h(job);
+            JobUpdated?.Invoke(job);
         }
 
         private void FailAuthExpired(TransferJob job, string message)
@@ -1033,8 +1033,8 @@ namespace QuickSupportV3
             // The job is already Failed, so PauseAll leaves it alone and pauses only the other
             // jobs.
             PauseAll();
-            var h1 = JobUpdated; if (h1 != null) h1(job);
-            var h2 = AuthExpired; if (h2 != null) h2(message);
+            JobUpdated?.Invoke(job);
+            AuthExpired?.Invoke(message);
         }
 
         private void FailPermanent(TransferJob job, string code, string message)
@@ -1044,8 +1044,8 @@ namespace QuickSupportV3
             job.SpeedBytesPerSec = 0;
             job.EstimatedRemaining = null;
             job.StatusText = "失敗：" + message;
-            var h1 = JobUpdated; if (h1 != null) h1(job);
-            var h2 = PermanentErrorAlert; if (h2 != null) h2(job.DisplayName, message);
+            JobUpdated?.Invoke(job);
+            PermanentErrorAlert?.Invoke(job.DisplayName, message);
         }
     }
 }
