@@ -427,7 +427,7 @@ namespace QuickSupportV3
                                 // A stream that ends before expectedLen bytes throws
                                 // EndOfStreamException, which IsTransientNetworkError treats as
                                 // retryable.
-                                if (read <= 0) throw new System.IO.EndOfStreamException("下載區段提早中斷。");
+                                if (read <= 0) throw new EndOfStreamException("下載區段提早中斷。");
                                 fs.Write(buf, 0, read);
                                 remain -= read;
                                 onBytesReceivedDelta?.Invoke(read);
@@ -489,7 +489,7 @@ namespace QuickSupportV3
             // This is set on the shared ServicePoint for the host, so it applies to every request
             // to that host, including parallel chunk transfers.
             req.ServicePoint.ConnectionLimit = 32;
-            req.UserAgent = "QuanoTec-QuickSupport/3.0";
+            req.UserAgent = "QuanoTec-QuickSupport/" + AppConfig.AppVersion;
 
             if (includeAuth)
             {
@@ -558,7 +558,7 @@ namespace QuickSupportV3
 
         public static bool IsTransientNetworkError(Exception ex)
         {
-            if (ex is System.IO.EndOfStreamException || ex is System.Net.Sockets.SocketException) return true;
+            if (ex is EndOfStreamException || ex is SocketException) return true;
             if (ex is IOException ioe && ioe.InnerException is SocketException) return true;
             // Only timeout, rate-limit and server or gateway statuses count as retryable. Every
             // other HTTP status is treated as final.

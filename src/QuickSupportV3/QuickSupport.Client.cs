@@ -1,11 +1,3 @@
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace QuickSupportV3
 {
     internal static class BuildConfig
