@@ -21,9 +21,9 @@ namespace QuickSupportV3
         /// </summary>
         public static string DefaultProductionServerUrl
         {
-            get { return "https://support-gateway.example"; }
+            get { return BuildConfig.DefaultGatewayUrl; }
         }
-        public static string ServerBaseUrl { get; private set; } = "https://support-gateway.example";
+        public static string ServerBaseUrl { get; private set; } = BuildConfig.DefaultGatewayUrl;
         public static string InitialAccessCode { get; private set; } = "";
         public static string InitialRustDeskId { get; private set; } = "";
         public static string InitialLocalDir { get; private set; } = "";
